@@ -698,7 +698,7 @@ public sealed class SimConnect
   public void Open( string strAppName, string strHostName, string strPipeName )
   {
     if (strHostName == null || strHostName.Length == 0)
-      strHostName = "localhost";
+      strHostName = ".";
     
     if (strPipeName == null || strPipeName.Length == 0)
       strPipeName = "Microsoft Flight Simulator\\SimConnect";
@@ -2294,7 +2294,7 @@ public sealed class SimConnect
           case SIMCONNECT_DATATYPE.STRINGV:
             if (did.dia.ItemSize == -1)
             {
-              int l = ((string)did.GetVal(obj)).Length + 1;
+              int l = ((string)did.GetVal(obj)).Length;
               size += 4 - (l % 4) + l;
             }
             else if (did.dia.ItemSize == -2)
@@ -2683,7 +2683,7 @@ public sealed class SimConnect
         actualLength = value.Length;
 
       if (length == -1)
-        length = actualLength + 1 + (4 - (actualLength % 4));
+        length = actualLength + (4 - (actualLength % 4));
       else if (length == -2)
       {
         length = actualLength + 1;
@@ -3036,6 +3036,8 @@ public sealed class SimConnect
               did.SetVal(obj, ( this.DecodeBool() ? 1 : 0 ) != 0);
             else if (did.FieldType == typeof(int))
               did.SetVal(obj, this.DecodeInt32());
+            else if (did.FieldType.IsEnum)
+              did.SetVal(obj, Enum.ToObject(did.FieldType, this.DecodeUInt32()));
             else
               did.SetVal(obj, this.DecodeUInt32());
             break;
@@ -3134,7 +3136,7 @@ public sealed class SimConnect
   private class IDManager
   {
     int value;
-    public int Last { get { lock(this) return this.value; } }
+    public int Last { get { lock(this) return this.value - 1; } }
     public int Next { get { lock(this) { int ret = this.value; this.value++; return ret; } } }
     
     public IDManager()

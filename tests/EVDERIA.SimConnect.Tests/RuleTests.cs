@@ -5,7 +5,9 @@ namespace EVDERIA.SimConnect.Tests
 {
   public enum Req
   {
-    One = 1
+    One = 1,
+    Two,
+    Three
   }
 
   public class RuleTests

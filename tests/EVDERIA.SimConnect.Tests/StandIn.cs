@@ -57,6 +57,13 @@ namespace EVDERIA.SimConnect.Tests
       throw new TimeoutException("no log line with " + text);
     }
 
+    // Waits until the stand-in has taken the last packet sc sent, and what it sent back has arrived.
+    public void Settle( SimConnect sc )
+    {
+      this.WaitLog(" #" + sc.LastSentPacketID + " ");
+      Thread.Sleep(300);
+    }
+
     public void Dispose()
     {
       List<Task> closing = new List<Task>();

@@ -277,8 +277,9 @@ public sealed class SimConnect
             if (dsd == null)
               break;
 
-            if (this.DataRequests.ContainsKey(data.dwRequestID))
-              data.dwData = this.DataRequests[data.dwRequestID].data;
+            Dictionary<uint, RequestData> requests = (dwID == SIMCONNECT_RECV_ID.CLIENT_DATA ? this.ClientDataRequests : this.DataRequests);
+            if (requests.ContainsKey(data.dwRequestID))
+              data.dwData = requests[data.dwRequestID].data;
 
             if (data.dwData == null)
               data.dwData = Activator.CreateInstance(dsd.type);
@@ -1537,8 +1538,9 @@ public sealed class SimConnect
     if (this.network == null)
       throw new SimConnectException("Network connection lost");
     
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4, this.packetID.Next);
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4 + szMETAR.Length + 1, this.packetID.Next);
     packet.EncodeUInt32(Seconds);
+    packet.EncodeString(szMETAR, szMETAR.Length + 1);
     return this.network.SendPacket(packet);
   }
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -115,7 +116,7 @@ public class Server
   private readonly object sync = new object();
   private readonly List<Client> clients = new List<Client>();
   private readonly Dictionary<uint, SimObject> objects = new Dictionary<uint, SimObject>();
-  private readonly Dictionary<uint, float[]> thermals = new Dictionary<uint, float[]>();
+  private readonly HashSet<uint> thermals = new HashSet<uint>();
   private readonly Dictionary<string, Tuple<uint, float, string>> states = new Dictionary<string, Tuple<uint, float, string>>(StringComparer.OrdinalIgnoreCase);
   private readonly HashSet<string> reservedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   private readonly List<MenuItem> menu = new List<MenuItem>();
@@ -765,7 +766,7 @@ public class Server
         this.Raise("WeatherModeChanged", id => Event(SIMCONNECT_RECV_ID.EVENT_WEATHER_MODE, UnknownGroup, id, this.weatherMode));
         break;
       case "WeatherCreateThermal":
-        this.thermals.Add(this.nextObjectID, new float[] { (float)q.F["lat"], (float)q.F["lon"], (float)q.F["alt"] });
+        this.thermals.Add(this.nextObjectID);
         this.Send(c, new Packet(SIMCONNECT_RECV_ID.ASSIGNED_OBJECT_ID).U(q.U("request")).U(this.nextObjectID++));
         break;
       case "WeatherRemoveThermal":
@@ -865,14 +866,10 @@ public class Server
           for (int i = 0; i < kinds.Length; i++)
             p = (kinds[i] == "s9") ? p.S(f[i + 1], 9) : (kinds[i] == "d") ? p.D(Num(f[i + 1])) : (kinds[i] == "f") ? p.F((float)Num(f[i + 1])) : p.U(uint.Parse(f[i + 1]));
         }
+        // the stand-in's facilities never change: a subscription gets the list once, and its end is only logged
         this.Send(c, p);
-        if (q.Name == "SubscribeToFacilities")
-          c.FacilitySubscriptions[type] = q.U("request");
         break;
       }
-      case "UnsubscribeToFacilities":
-        c.FacilitySubscriptions.Remove(q.U("type"));
-        break;
     }
   }
 
@@ -942,7 +939,7 @@ public class Server
       p = ObjectData(SIMCONNECT_RECV_ID.SIMOBJECT_DATA, d.Request, o, d.Define, c.Defines[d.Define], d.Flags, 1, 1);
     }
     byte[] bytes = p.ToArray();
-    if (((d.Flags & (uint)SIMCONNECT_DATA_REQUEST_FLAG.CHANGED) != 0) && (d.Last != null) && Convert.ToBase64String(bytes) == Convert.ToBase64String(d.Last))
+    if (((d.Flags & (uint)SIMCONNECT_DATA_REQUEST_FLAG.CHANGED) != 0) && (d.Last != null) && d.Last.SequenceEqual(bytes))
       return;
     d.Last = bytes;
     this.Send(c, p);
@@ -1058,7 +1055,6 @@ public class Server
     // client data definitions: define ID -> items of { offset, size }
     public Dictionary<uint, List<int[]>> ClientDefines = new Dictionary<uint, List<int[]>>();
     public Dictionary<uint, DataRequest> ClientRequests = new Dictionary<uint, DataRequest>();
-    public Dictionary<uint, uint> FacilitySubscriptions = new Dictionary<uint, uint>();
 
     public Client( int number, Stream stream )
     {

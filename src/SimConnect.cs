@@ -845,7 +845,7 @@ public sealed class SimConnect
     if (this.network == null)
       throw new SimConnectException("Network connection lost");
     
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.Text, 16 + strText.Length + 1, this.packetID.Next);
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.Text, 16 + Encoding.UTF8.GetByteCount(strText) + 1, this.packetID.Next);
     packet.EncodeUInt32(Convert.ToUInt32(eType));
     packet.EncodeFloat32(fTimeSeconds);
     packet.EncodeUInt32(Convert.ToUInt32(eRequestID));
@@ -1300,9 +1300,7 @@ public sealed class SimConnect
       throw new SimConnectException("Network connection lost");
 
     System.Collections.IEnumerator en = DataSet.GetEnumerator();
-    en.Reset();
-    en.MoveNext();
-    if (en.Current == null)
+    if (!en.MoveNext() || en.Current == null)
       throw new SimConnectException("IEnumerable list is empty");
     
     Type dataType = en.Current.GetType();
@@ -1538,9 +1536,9 @@ public sealed class SimConnect
     if (this.network == null)
       throw new SimConnectException("Network connection lost");
     
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4 + szMETAR.Length + 1, this.packetID.Next);
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4 + Encoding.UTF8.GetByteCount(szMETAR) + 1, this.packetID.Next);
     packet.EncodeUInt32(Seconds);
-    packet.EncodeString(szMETAR, szMETAR.Length + 1);
+    packet.EncodeString(szMETAR, Encoding.UTF8.GetByteCount(szMETAR) + 1);
     return this.network.SendPacket(packet);
   }
 
@@ -1931,7 +1929,7 @@ public sealed class SimConnect
     DataStructData dsd = this.dsm.GetDSDByType( dataType, DataStructType.Client );
     
     if (dsd == null)
-      dsd = this.dsm.RegisterDataStructure( dataType, DataStructType.Client );
+      dsd = this.dsm.RegisterDataStructure( dataType, DataStructType.Client, eDefineID );
     
     if (dsd == null)
         throw new SimConnectException("CreateClientData: Registration of Data Type failed");
@@ -2243,10 +2241,15 @@ public sealed class SimConnect
     
     public DataStructData RegisterDataStructure( Type dataType, DataStructType dsType )
     {
+      return this.RegisterDataStructure(dataType, dsType, (uint)this.DataDefinitions[(int)dsType].ByType.Count);
+    }
+    
+    public DataStructData RegisterDataStructure( Type dataType, DataStructType dsType, uint eDefineID )
+    {
       if (this.DataDefinitions[(int)dsType].ByType.ContainsKey(dataType))
         throw new SimConnectException("Attempt to register a datatype more than once");
 
-      DataStructData dsd = this.ParseType( dataType, dsType, (uint)this.DataDefinitions[(int)dsType].ByType.Count );
+      DataStructData dsd = this.ParseType( dataType, dsType, eDefineID );
       
       this.DataDefinitions[(int)dsType].ByType.Add(dataType, dsd);
       this.DataDefinitions[(int)dsType].ByID.Add(dsd.eDefineID, dsd);
@@ -2296,12 +2299,12 @@ public sealed class SimConnect
           case SIMCONNECT_DATATYPE.STRINGV:
             if (did.dia.ItemSize == -1)
             {
-              int l = ((string)did.GetVal(obj)).Length;
+              int l = Encoding.UTF8.GetByteCount((string)did.GetVal(obj));
               size += 4 - (l % 4) + l;
             }
             else if (did.dia.ItemSize == -2)
             {
-              size += 4 + ((string)did.GetVal(obj)).Length + 1;
+              size += 4 + Encoding.UTF8.GetByteCount((string)did.GetVal(obj)) + 1;
             }
             break;
           case SIMCONNECT_DATATYPE.INITPOSITION:
@@ -2682,7 +2685,7 @@ public sealed class SimConnect
     {
       int actualLength = 0;
       if (value != null)
-        actualLength = value.Length;
+        actualLength = Encoding.UTF8.GetByteCount(value);
 
       if (length == -1)
         length = actualLength + (4 - (actualLength % 4));
@@ -2696,11 +2699,10 @@ public sealed class SimConnect
       {
         if (actualLength >= length)
         {
-          value = value.Substring(0, length - 1);
           actualLength = length - 1;
         }
         
-        Encoding.UTF8.GetBytes(value).CopyTo(this.data, this.dataOffset);
+        Array.Copy(Encoding.UTF8.GetBytes(value), 0, this.data, this.dataOffset, actualLength);
       }
       
       this.data[this.dataOffset + actualLength] = 0;
@@ -3465,7 +3467,10 @@ public sealed class SimConnect
     private void ReceiveLengthCallback( IAsyncResult ar )
     {
       ReceiveState rState = (ReceiveState)ar.AsyncState;
-      rState.readCount += this.EndRead( ar );
+      int read = this.EndRead( ar );
+      if (read == 0)
+        return;
+      rState.readCount += read;
       
       if (rState.readCount == 4)
       {
@@ -3489,7 +3494,10 @@ public sealed class SimConnect
     private void ReceiveBodyCallback( IAsyncResult ar )
     {
       ReceiveState rState = (ReceiveState)ar.AsyncState;
-      rState.readCount += this.EndRead( ar );
+      int read = this.EndRead( ar );
+      if (read == 0)
+        return;
+      rState.readCount += read;
       
       if (rState.readCount == rState.length)
       {

@@ -18,6 +18,13 @@ namespace EVDERIA.SimConnect.Tests
     public Guid Id;
   }
 
+  [ClientDataStruct("Stand-in.Chosen")]
+  public class Chosen
+  {
+    [ClientDataItem(0)]
+    public int Count;
+  }
+
   public class ClientDataTests
   {
     [Fact]
@@ -43,6 +50,13 @@ namespace EVDERIA.SimConnect.Tests
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, given.Bytes);
         owner.CreateClientData(typeof(Shared), 5, "Stand-in.Shared");
         Assert.Equal(32u, exceptions.Next().dwException);
+        Waiter<SIMCONNECT_RECV_CLIENT_DATA> own = new Waiter<SIMCONNECT_RECV_CLIENT_DATA>();
+        owner.OnRecvClientData += ( s, d ) => own.Add(d);
+        owner.CreateClientData(typeof(Chosen), 40, "Stand-in.Chosen");
+        owner.SetClientData(new Chosen { Count = 7 });
+        owner.RequestClientData(Req.Two, typeof(Chosen));
+        SIMCONNECT_RECV_CLIENT_DATA back = own.Next();
+        Assert.Equal(new object[] { 40u, 7 }, new object[] { back.dwDefineID, ((Chosen)back.dwData).Count });
       }
     }
   }

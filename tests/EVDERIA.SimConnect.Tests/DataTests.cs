@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace EVDERIA.SimConnect.Tests
@@ -108,7 +109,7 @@ namespace EVDERIA.SimConnect.Tests
         sc.OnRecvSimobjectData += ( s, d ) => data.Add(d);
         sc.SetDataOnUserSimObject(new Aircraft
         {
-          Title = "Test Plane", AtcId = "N42", Altitude = 1234.5, OnGround = true, Gear = Gear.Down,
+          Title = "Tëst Plane", AtcId = "N42", Altitude = 1234.5, OnGround = true, Gear = Gear.Down,
           Where = new SIMCONNECT_DATA_LATLONALT { Latitude = 1, Longitude = 2, Altitude = 3 },
           Position = new Position { Latitude = 10, Longitude = 20 }
         });
@@ -120,7 +121,7 @@ namespace EVDERIA.SimConnect.Tests
         Assert.NotSame(given, fresh);
         foreach (Aircraft a in new Aircraft[] { given, fresh })
         {
-          Assert.Equal("Test Plane", a.Title);
+          Assert.Equal("Tëst Plane", a.Title);
           Assert.Equal("N42", a.AtcId);
           Assert.Equal(1234.5, a.Altitude);
           Assert.True(a.OnGround);
@@ -199,6 +200,10 @@ namespace EVDERIA.SimConnect.Tests
         };
         sc.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, route);
         si.WaitLog("SetDataOnSimObject define=2 object=0 flags=0 count=2 unitsize=44 data=88 bytes");
+        sc.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, route.Where(w => w.Altitude > 2000));
+        si.WaitLog("SetDataOnSimObject define=2 object=0 flags=0 count=1 unitsize=44 data=44 bytes");
+        SimConnect.SimConnectException e = Assert.Throws<SimConnect.SimConnectException>(() => sc.SetDataOnUserSimObject(new List<SIMCONNECT_DATA_WAYPOINT>()));
+        Assert.Equal("IEnumerable list is empty", e.Message);
       }
     }
 

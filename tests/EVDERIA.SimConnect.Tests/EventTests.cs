@@ -170,7 +170,7 @@ namespace EVDERIA.SimConnect.Tests
       {
         SimConnect sc = si.Connect();
         Waiter<SIMCONNECT_RECV_EVENT> events = Events(sc);
-        sc.MenuAddItem("Stand-in tools", Req.One, 7);
+        sc.MenuAddItem("Stand-in Café", Req.One, 7);
         sc.MenuAddSubItem(Req.One, "Refuel", Req.Two, 8);
         si.Settle(sc);
         si.Server.Command("menu refuel");
@@ -178,14 +178,14 @@ namespace EVDERIA.SimConnect.Tests
         sc.MenuDeleteSubItem(Req.One, Req.Two);
         si.Settle(sc);
         si.Server.Command("menu Refuel");
-        si.Server.Command("menu Stand-in tools");
+        si.Server.Command("menu Stand-in Café");
         AssertEvent(0xFFFFFFFF, 1, 7, events.Next());
-        sc.Text(SIMCONNECT_TEXT_TYPE.PRINT_RED, 5, Req.One, "Hello");
+        sc.Text(SIMCONNECT_TEXT_TYPE.PRINT_RED, 5, Req.One, "Über Café");
         sc.Text(SIMCONNECT_TEXT_TYPE.MENU, 0, Req.Three, new string[] { "Title", "Prompt", "Yes", "No" });
         AssertEvent(0xFFFFFFFF, 3, 0x00010000, events.Next());
         si.Server.Command("choose 2");
         AssertEvent(0xFFFFFFFF, 3, 1, events.Next());
-        si.WaitLog("Text type=258 time=5 request=1 text=\"Hello\"");
+        si.WaitLog("Text type=258 time=5 request=1 text=\"Über Café\"");
       }
     }
 

@@ -1536,9 +1536,10 @@ public sealed class SimConnect
     if (this.network == null)
       throw new SimConnectException("Network connection lost");
     
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4 + Encoding.UTF8.GetByteCount(szMETAR) + 1, this.packetID.Next);
+    int metarSize = Encoding.UTF8.GetByteCount(szMETAR) + 1;
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.WeatherSetObservation, 4 + metarSize, this.packetID.Next);
     packet.EncodeUInt32(Seconds);
-    packet.EncodeString(szMETAR, Encoding.UTF8.GetByteCount(szMETAR) + 1);
+    packet.EncodeString(szMETAR, metarSize);
     return this.network.SendPacket(packet);
   }
 

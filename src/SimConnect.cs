@@ -2300,12 +2300,12 @@ public sealed class SimConnect
           case SIMCONNECT_DATATYPE.STRINGV:
             if (did.dia.ItemSize == -1)
             {
-              int l = Encoding.UTF8.GetByteCount((string)did.GetVal(obj));
+              int l = Encoding.UTF8.GetByteCount((string)did.GetVal(obj) ?? String.Empty);
               size += 4 - (l % 4) + l;
             }
             else if (did.dia.ItemSize == -2)
             {
-              size += 4 + Encoding.UTF8.GetByteCount((string)did.GetVal(obj)) + 1;
+              size += 4 + Encoding.UTF8.GetByteCount((string)did.GetVal(obj) ?? String.Empty) + 1;
             }
             break;
           case SIMCONNECT_DATATYPE.INITPOSITION:
@@ -3404,6 +3404,7 @@ public sealed class SimConnect
           }
           catch
           {
+            return;
           }
         }
 
@@ -3507,7 +3508,8 @@ public sealed class SimConnect
         {
           if (this.SerializeDataPackets)
           {
-            this.receivedPackets.Enqueue( newPacket );
+            lock (this.receivedPackets)
+              this.receivedPackets.Enqueue( newPacket );
             this.receiveEvent.Set();
           }
           else if (this.OnPacketReceived != null)
@@ -3535,7 +3537,9 @@ public sealed class SimConnect
         this.receiveEvent.WaitOne();
         while ( this.ThreadsRun && ( this.receivedPackets.Count > 0 ) )
         {
-          ReceivePacket packet = this.receivedPackets.Dequeue();
+          ReceivePacket packet;
+          lock (this.receivedPackets)
+            packet = this.receivedPackets.Dequeue();
           if( !this.ThreadsRun )
             break;
           if (packet != null)
@@ -3569,7 +3573,7 @@ public sealed class SimConnect
       while (this.ThreadsRun)
       {
         this.sendEvent.WaitOne();
-        while (this.ThreadsRun && (this.sendPackets.Count > 0))
+        while (this.sendPackets.Count > 0)
         {
           SendPacket packet;
           lock (this.sendPackets)

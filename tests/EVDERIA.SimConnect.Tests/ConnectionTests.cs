@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using SimServer;
 using Xunit;
 
@@ -9,6 +11,7 @@ namespace EVDERIA.SimConnect.Tests
     [Fact]
     public void ConnectsOverIPv4AndIPv6AndCloses()
     {
+      int port;
       using (StandIn si = new StandIn())
       {
         SimConnect v4 = si.Connect();
@@ -18,7 +21,15 @@ namespace EVDERIA.SimConnect.Tests
         v4.Close();
         Assert.False(v4.IsConnected());
         si.WaitLog("client 1 ended");
+        port = si.Server.Port;
       }
+      // nothing listens there now: the refused connection sends no Open
+      SimConnect refused = new SimConnect();
+      refused.Open("test", "127.0.0.1", port);
+      Thread.Sleep(500);
+      Assert.False(refused.IsConnected());
+      Assert.Equal(0, refused.LastSentPacketID);
+      refused.Close();
     }
 
     [Fact]
@@ -59,6 +70,12 @@ namespace EVDERIA.SimConnect.Tests
         Assert.Equal(3u, e.dwIndex);
         si.Server.Command("quit");
         Assert.Equal(SIMCONNECT_RECV_ID.QUIT, quit.Next().dwID);
+        // the server has gone: reading stops rather than spinning on the ended stream
+        Thread.Sleep(200);
+        TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+        Thread.Sleep(1000);
+        TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime - cpu;
+        Assert.True(used < TimeSpan.FromMilliseconds(500), "busy for " + used);
       }
     }
   }

@@ -268,12 +268,14 @@ namespace EVDERIA.SimConnect.Tests
         SimConnect sc = si.Connect();
         Waiter<SIMCONNECT_RECV_SIMOBJECT_DATA> data = new Waiter<SIMCONNECT_RECV_SIMOBJECT_DATA>();
         sc.OnRecvSimobjectData += ( s, d ) => data.Add(d);
-        for (int n = 0; n <= 8; n++)
+        // n = -1: a null string is sent as an empty one
+        for (int n = -1; n <= 8; n++)
         {
-          sc.SetDataOnUserSimObject(new TitleThenCount { Title = new string('x', n), Count = n + 100 });
+          string title = (n < 0) ? null : new string('x', n);
+          sc.SetDataOnUserSimObject(new TitleThenCount { Title = title, Count = n + 100 });
           sc.RequestDataOnUserSimObject(Req.One, typeof(TitleThenCount));
           TitleThenCount read = (TitleThenCount)data.Next().dwData;
-          Assert.Equal(new string('x', n), read.Title);
+          Assert.Equal(title ?? "", read.Title);
           Assert.Equal(n + 100, read.Count);
         }
       }

@@ -74,8 +74,8 @@ public sealed class SimConnect
   
   private bool SerializeNetworkPackets = true;
   
-  public const uint USER_SIMOBJECT = (uint)0;
-  private const uint SIMCONNECT_SEND_ID_START = (uint)0xF0000000;
+  public const uint USER_SIMOBJECT = 0;
+  private const uint SIMCONNECT_SEND_ID_START = 0xF0000000;
   
   private Networking network;
   private string strAppName;
@@ -271,7 +271,7 @@ public sealed class SimConnect
           
           if (data.dwoutof != 0)
           {
-            DataStructData dsd = this.dsm.GetDSDByID(Convert.ToUInt32(data.dwDefineID),
+            DataStructData dsd = this.dsm.GetDSDByID(data.dwDefineID,
               (dwID == SIMCONNECT_RECV_ID.CLIENT_DATA ? DataStructType.Client : DataStructType.SimObject));      
           
             if (dsd == null)
@@ -1179,7 +1179,7 @@ public sealed class SimConnect
 
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.RequestDataOnSimObject, 32, this.packetID.Next);
     packet.EncodeUInt32(Convert.ToUInt32(eRequestID));
-    packet.EncodeUInt32(Convert.ToUInt32(dsd.eDefineID));
+    packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(dwObjectID);
     packet.EncodeUInt32(Convert.ToUInt32(Period));
     packet.EncodeUInt32(Convert.ToUInt32(Flags));
@@ -1227,7 +1227,7 @@ public sealed class SimConnect
 
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.RequestDataOnSimObjectType, 16, this.packetID.Next);
     packet.EncodeUInt32(Convert.ToUInt32(eRequestID));
-    packet.EncodeUInt32(Convert.ToUInt32(dsd.eDefineID));
+    packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(dwRadiusMeters);
     packet.EncodeUInt32(Convert.ToUInt32(type));
     return this.network.SendPacket(packet);
@@ -1269,8 +1269,8 @@ public sealed class SimConnect
       }
     
     int iSizeData = this.dsm.SizeData(dsd, pDataSet);
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.SetDataOnSimObject, (int)(iSizeData + 20), this.packetID.Next);
-    packet.EncodeUInt32(Convert.ToUInt32(dsd.eDefineID));
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.SetDataOnSimObject, iSizeData + 20, this.packetID.Next);
+    packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(dwObjectID);
     packet.EncodeUInt32(Convert.ToUInt32(Flags));
     packet.EncodeInt32(0); // arraycount
@@ -1322,8 +1322,8 @@ public sealed class SimConnect
         throw new SimConnectException("SetDataOnSimObject: Array entries can not be variable length");
     }
     
-    SendPacket packet = new SendPacket( SIMCONNECT_SEND_ID.SetDataOnSimObject, 20 + (int)(iSizeData * iCount), this.packetID.Next);
-    packet.EncodeUInt32(Convert.ToUInt32(dsd.eDefineID));
+    SendPacket packet = new SendPacket( SIMCONNECT_SEND_ID.SetDataOnSimObject, 20 + iSizeData * iCount, this.packetID.Next);
+    packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(dwObjectID);
     packet.EncodeUInt32(Convert.ToUInt32(Flags));
     packet.EncodeInt32(iCount); // arraycount
@@ -1903,7 +1903,7 @@ public sealed class SimConnect
     
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.MapClientDataNameToID, 260, this.packetID.Next);
     packet.EncodeString(szClientDataName, 256);
-    packet.EncodeUInt32(Convert.ToUInt32(eClientDataID));
+    packet.EncodeUInt32(eClientDataID);
     this.network.SendPacket(packet);
   }
   
@@ -1949,7 +1949,7 @@ public sealed class SimConnect
       throw new SimConnectException("Network connection lost");
     
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.CreateClientData, 12, this.packetID.Next);
-    packet.EncodeUInt32(Convert.ToUInt32(eClientDataID));
+    packet.EncodeUInt32(eClientDataID);
     packet.EncodeUInt32(dwSize);
     packet.EncodeUInt32(Convert.ToUInt32(Flags));
     return this.network.SendPacket(packet);
@@ -2121,7 +2121,7 @@ public sealed class SimConnect
         throw new SimConnectException("SetClientData: Registration of Data Type failed");
     
     int iSizeData = this.dsm.SizeData(dsd, pDataSet);
-    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.SetClientData, (int)(iSizeData + 20), this.packetID.Next);
+    SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.SetClientData, iSizeData + 20, this.packetID.Next);
     packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(dsd.eDefineID);
     packet.EncodeUInt32(Convert.ToUInt32(Flags));
@@ -2507,7 +2507,7 @@ public sealed class SimConnect
       {
         // note structs within a structre are passed in diDB as FieldType where type is
         // the member type of the structure
-        if (((DataStructAttribute[])didb.FieldType.GetCustomAttributes(typeof(DataStructAttribute), false)).Length == 1)
+        if (didb.FieldType.GetCustomAttributes(typeof(DataStructAttribute), false).Length == 1)
         {
           return SIMCONNECT_DATATYPE.OBJECT;
         }
@@ -3038,7 +3038,7 @@ public sealed class SimConnect
           case SIMCONNECT_DATATYPE.CLIENT_INT32:
           case SIMCONNECT_DATATYPE.INT32:
             if (did.FieldType == typeof(bool))
-              did.SetVal(obj, ( this.DecodeBool() ? 1 : 0 ) != 0);
+              did.SetVal(obj, this.DecodeBool());
             else if (did.FieldType == typeof(int))
               did.SetVal(obj, this.DecodeInt32());
             else if (did.FieldType.IsEnum)

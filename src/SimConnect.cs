@@ -3009,8 +3009,7 @@ public sealed class SimConnect
     {
       foreach (DataItemDataBase did in dsd.members)
       {
-        SIMCONNECT_DATATYPE dt = did.DatumType;
-        switch (dt)
+        switch (did.DatumType)
         {
           case SIMCONNECT_DATATYPE.CLIENT_FIXED_SIZE:
             if (did.FieldType == typeof(Guid))

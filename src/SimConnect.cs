@@ -216,7 +216,7 @@ public sealed class SimConnect
         
         this.ProcessEventCommon(packet, data);
         
-        data.szFileName = packet.DecodeString(260);
+        data.szFileName = packet.DecodeString(SimConnect.LocalConstants.MaxPath);
         data.dwFlags = packet.DecodeUInt32();
 
         if (this.OnRecvEventFilename != null)
@@ -1709,7 +1709,7 @@ public sealed class SimConnect
     packet.EncodeString(szContainerTitle, 256);
     packet.EncodeString(szTailNumber, 12);
     packet.EncodeInt32(iFlightNumber);
-    packet.EncodeString(szFlightPlanPath, 260);
+    packet.EncodeString(szFlightPlanPath, SimConnect.LocalConstants.MaxPath);
     packet.EncodeFloat64(dFlightPlanPosition);
     packet.EncodeBool(bTouchAndGo);
     packet.EncodeUInt32(Convert.ToUInt32(eRequestID));
@@ -1774,7 +1774,7 @@ public sealed class SimConnect
     
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.AISetAircraftFlightPlan, 268, this.packetID.Next);
     packet.EncodeUInt32(dwObjectID);
-    packet.EncodeString(szFlightPlanPath, 260);
+    packet.EncodeString(szFlightPlanPath, SimConnect.LocalConstants.MaxPath);
     packet.EncodeUInt32(Convert.ToUInt32(eRequestID));
     return this.network.SendPacket(packet);
   }
@@ -2139,8 +2139,8 @@ public sealed class SimConnect
       throw new SimConnectException("Network connection lost");
 
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.FlightLoad,
-                 260, this.packetID.Next);
-    packet.EncodeString(szFileName, 260);
+                 SimConnect.LocalConstants.MaxPath, this.packetID.Next);
+    packet.EncodeString(szFileName, SimConnect.LocalConstants.MaxPath);
     return this.network.SendPacket(packet);
   }
   
@@ -2152,7 +2152,7 @@ public sealed class SimConnect
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.FlightSave,
                  2048+260+260+4,
                  this.packetID.Next);
-    packet.EncodeString(szFileName, 260);
+    packet.EncodeString(szFileName, SimConnect.LocalConstants.MaxPath);
     packet.EncodeString(szTitle, 260);
     packet.EncodeString(szDescription, 2048);
     packet.EncodeUInt32(Flags);
@@ -2167,8 +2167,8 @@ public sealed class SimConnect
       throw new SimConnectException("Network connection lost");
 
     SendPacket packet = new SendPacket(SIMCONNECT_SEND_ID.FlightPlanLoad,
-                 260, this.packetID.Next);
-    packet.EncodeString(szFileName, 260);
+                 SimConnect.LocalConstants.MaxPath, this.packetID.Next);
+    packet.EncodeString(szFileName, SimConnect.LocalConstants.MaxPath);
     return this.network.SendPacket(packet);
   }
   #endregion

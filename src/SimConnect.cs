@@ -2505,7 +2505,7 @@ public sealed class SimConnect
       }
       else if (!bIsClient)
       {
-        // note structs within a structre are passed in diDB as FieldType where type is
+        // note structs within a structure are passed in didb as FieldType where type is
         // the member type of the structure
         if (didb.FieldType.GetCustomAttributes(typeof(DataStructAttribute), false).Length == 1)
         {

@@ -883,32 +883,32 @@ public sealed class SimConnect
 
   public int TransmitClientEventToUser( Enum eEventID, SIMCONNECT_GROUP_PRIORITY ePriority )
   {
-    return this.TransmitClientEvent(0, eEventID, 0, ePriority, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, 0, ePriority, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
   }
 
   public int TransmitClientEventToUser( Enum eEventID, uint dwData, SIMCONNECT_GROUP_PRIORITY ePriority )
   {
-    return this.TransmitClientEvent(0, eEventID, dwData, ePriority, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, dwData, ePriority, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
   }
 
   public int TransmitClientEventToUser( Enum eEventID, Enum eGroupID )
   {
-    return this.TransmitClientEvent(0, eEventID, 0, eGroupID, SIMCONNECT_EVENT_FLAG.DEFAULT);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, 0, eGroupID, SIMCONNECT_EVENT_FLAG.DEFAULT);
   }
 
   public int TransmitClientEventToUser( Enum eEventID, uint dwData, Enum eGroupID )
   {
-    return this.TransmitClientEvent(0, eEventID, dwData, eGroupID, SIMCONNECT_EVENT_FLAG.DEFAULT);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, dwData, eGroupID, SIMCONNECT_EVENT_FLAG.DEFAULT);
   }
 
   public int TransmitClientEventToUser( Enum eEventID, Enum eGroupID, SIMCONNECT_EVENT_FLAG Flags )
   {
-    return this.TransmitClientEvent(0, eEventID, 0, eGroupID, Flags);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, 0, eGroupID, Flags);
   }
 
   public int TransmitClientEventToUser( Enum eEventID, uint dwData, Enum eGroupID, SIMCONNECT_EVENT_FLAG Flags )
   {
-    return this.TransmitClientEvent(0, eEventID, dwData, eGroupID, Flags);
+    return this.TransmitClientEvent(SimConnect.USER_SIMOBJECT, eEventID, dwData, eGroupID, Flags);
   }
 
   public int TransmitClientEvent( uint dwObjectID, Enum eEventID, SIMCONNECT_GROUP_PRIORITY ePriority )
@@ -1031,32 +1031,32 @@ public sealed class SimConnect
   #region Request Data
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, T dataInstance ) where T : class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataInstance);
   }
 
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, SIMCONNECT_PERIOD Period, T dataInstance ) where T: class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, Period, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, Period, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataInstance);
   }
 
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, T dataInstance ) where T: class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, Period, Flags, 0, 0, 0, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, 0, 0, 0, dataInstance);
   }
 
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, T dataInstance ) where T : class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, Period, Flags, origin, 0, 0, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, 0, 0, dataInstance);
   }
 
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, T dataInstance ) where T : class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, Period, Flags, origin, interval, 0, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, interval, 0, dataInstance);
   }
 
   public int RequestDataOnUserSimObject<T>( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit, T dataInstance ) where T : class
   {
-    return this.RequestDataOnSimObject<T>(eRequestID, 0, Period, Flags, origin, interval, limit, dataInstance);
+    return this.RequestDataOnSimObject<T>(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, interval, limit, dataInstance);
   }
 
   public int RequestDataOnSimObject<T>( Enum eRequestID, uint dwObjectID, T dataInstance ) where T : class
@@ -1110,32 +1110,32 @@ public sealed class SimConnect
 
   public int RequestDataOnUserSimObject( Enum eRequestID, SIMCONNECT_PERIOD Period, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, Period, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, Period, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataType);
   }
   
   public int RequestDataOnUserSimObject( Enum eRequestID, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0, dataType);
   }
 
   public int RequestDataOnUserSimObject( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, Period, Flags, 0, 0, 0, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, 0, 0, 0, dataType);
   }
 
   public int RequestDataOnUserSimObject( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, Period, Flags, origin, 0, 0, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, 0, 0, dataType);
   }
 
   public int RequestDataOnUserSimObject( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, Period, Flags, origin, interval, 0, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, interval, 0, dataType);
   }
 
   public int RequestDataOnUserSimObject( Enum eRequestID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit, Type dataType )
   {
-    return this.RequestDataOnSimObject(eRequestID, 0, Period, Flags, origin, interval, limit, dataType);
+    return this.RequestDataOnSimObject(eRequestID, SimConnect.USER_SIMOBJECT, Period, Flags, origin, interval, limit, dataType);
   }
 
   public int RequestDataOnSimObject( Enum eRequestID, uint dwObjectID, Type dataType )
@@ -1237,12 +1237,12 @@ public sealed class SimConnect
   #region Set Data
   public int SetDataOnUserSimObject( object pDataSet )
   {
-    return this.SetDataOnSimObject(0, SIMCONNECT_DATA_SET_FLAG.DEFAULT, pDataSet);
+    return this.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, SIMCONNECT_DATA_SET_FLAG.DEFAULT, pDataSet);
   }
 
   public int SetDataOnUserSimObject( SIMCONNECT_DATA_SET_FLAG Flags, object pDataSet )
   {
-    return this.SetDataOnSimObject(0, Flags, pDataSet);
+    return this.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, Flags, pDataSet);
   }
 
   public int SetDataOnSimObject( uint dwObjectID, object pDataSet )
@@ -1281,12 +1281,12 @@ public sealed class SimConnect
 
   public int SetDataOnUserSimObject( System.Collections.IEnumerable DataSet )
   {
-    return this.SetDataOnSimObject(0, SIMCONNECT_DATA_SET_FLAG.DEFAULT, DataSet);
+    return this.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, SIMCONNECT_DATA_SET_FLAG.DEFAULT, DataSet);
   }
 
   public int SetDataOnUserSimObject( SIMCONNECT_DATA_SET_FLAG Flags, System.Collections.IEnumerable DataSet )
   {
-    return this.SetDataOnSimObject(0, Flags, DataSet);
+    return this.SetDataOnSimObject(SimConnect.USER_SIMOBJECT, Flags, DataSet);
   }
 
   public int SetDataOnSimObject( uint dwObjectID, System.Collections.IEnumerable DataSet )
